@@ -245,7 +245,13 @@ internal sealed class KitchenWindow : Form
         // Only http and https addresses are handed to the shell, so other schemes and relative
         // values are ignored.
         if (Uri.TryCreate(value, UriKind.Absolute, out uri) && (uri.Scheme == "https" || uri.Scheme == "http"))
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        {
+            // Mono's shell execute fails on Linux even where xdg-open is present, so it is named there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", "\"" + uri.AbsoluteUri + "\"");
+            else
+                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        }
     }
 
     async void SmokeTest(object sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -205,7 +205,8 @@ namespace Microsoft.Web.WebView2.Core
             else if (method == "Page.screencastFrame")
             {
                 Send("Page.screencastFrameAck", new { sessionId = p["sessionId"] });
-                Frame = new Bitmap(new MemoryStream(Convert.FromBase64String((string)p["data"])));
+                Frame?.Dispose();
+                Frame = new Bitmap(Image.FromStream(new MemoryStream(Convert.FromBase64String((string)p["data"]))));
                 host.Invalidate();
             }
         }
