@@ -20,7 +20,7 @@ using Microsoft.Web.WebView2.Core;
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebResourceContext { All }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2PermissionState { Deny }
     public enum CoreWebView2WebErrorStatus { Unknown }
     public enum CoreWebView2CapturePreviewImageFormat { Png }
 
