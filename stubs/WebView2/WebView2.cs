@@ -206,7 +206,8 @@ namespace Microsoft.Web.WebView2.Core
             {
                 Send("Page.screencastFrameAck", new { sessionId = p["sessionId"] });
                 Frame?.Dispose();
-                Frame = new Bitmap(Image.FromStream(new MemoryStream(Convert.FromBase64String((string)p["data"]))));
+                using (Image image = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)p["data"]))))
+                    Frame = new Bitmap(image);
                 host.Invalidate();
             }
         }
