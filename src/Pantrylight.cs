@@ -213,7 +213,7 @@ internal sealed class KitchenWindow : Form
                 };
                 web.CoreWebView2.DownloadStarting += delegate(object sender, CoreWebView2DownloadStartingEventArgs d) { d.Handled = false; };
                 if (Program.Smoke)
-                    web.CoreWebView2.NavigationCompleted += new EventHandler<CoreWebView2NavigationCompletedEventArgs>(SmokeTest);
+                    web.CoreWebView2.NavigationCompleted += SmokeTest;
                 if (Program.Smoke)
                     web.CoreWebView2.DOMContentLoaded += delegate(object sender, CoreWebView2DOMContentLoadedEventArgs e) { Program.Log("DOM ready"); };
                 web.Source = new Uri("https://pantrylight.example/index.html");
